@@ -44,12 +44,13 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager
 
             // Register Config.
             this.RegisterConfig<ITimingComputeConfig, TimingComputeConfig>();
-            // Only ChangeColorTask is registered as a service here; TimingComputeTask reads the
-            // Timing and Feedback repositories registered above.
+            // Both tasks are registered as services; TimingComputeTask reads the Timing and
+            // Feedback repositories registered above.
             this.RegisterConfig<IChangeColorConfig, ChangeColorConfig>();
 
             // Register Service
             this.RegisterService<ChangeColorTask>();
+            this.RegisterService<TimingComputeTask>();
         }
     };
 };

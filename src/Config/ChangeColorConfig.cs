@@ -1,4 +1,4 @@
-using Braroro.Elvovia.TC.Libs.Abstractions.Config;
+using Braroro.Mizar.TC.Libs.Abstractions.Config;
 using System.ComponentModel.DataAnnotations;
 
 namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config

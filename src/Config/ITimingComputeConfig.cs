@@ -1,4 +1,4 @@
-using Braroro.Elvovia.TC.Libs.Abstractions.Util;
+using Braroro.Mizar.TC.Libs.Abstractions.Util;
 using System;
 
 namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config

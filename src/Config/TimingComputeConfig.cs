@@ -1,7 +1,7 @@
-using Braroro.Elvovia.TC.Libs.Abstractions;
-using Braroro.Elvovia.TC.Libs.Abstractions.Config;
-using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
-using Braroro.Elvovia.TC.Libs.Abstractions.Util;
+using Braroro.Mizar.TC.Libs.Abstractions;
+using Braroro.Mizar.TC.Libs.Abstractions.Config;
+using Braroro.Mizar.TC.Libs.Abstractions.Extensions;
+using Braroro.Mizar.TC.Libs.Abstractions.Util;
 using System;
 
 namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config

@@ -1,6 +1,6 @@
-using Braroro.Elvovia.TC.Libs.Abstractions;
-using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
-using Braroro.Elvovia.TC.Libs.DataModels;
+using Braroro.Mizar.TC.Libs.Abstractions;
+using Braroro.Mizar.TC.Libs.Abstractions.Extensions;
+using Braroro.Mizar.TC.Libs.DataModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-using Braroro.Elvovia.TC.Libs.Abstractions.DataPersistence;
+using Braroro.Mizar.TC.Libs.Abstractions.DataPersistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;

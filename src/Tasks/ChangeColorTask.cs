@@ -127,7 +127,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tasks
 
             // Samples failing the time check against the previous one are discarded and the stored
             // color is kept.
-            if (!(previous, newSample).IsValidTime(out Exception timeoutException))
+            if (!(newSample, previous).IsValidTime(out Exception timeoutException))
             {
                 Logger.Debug(log + timeoutException.Message + " | Discard current sample.");
                 return;
