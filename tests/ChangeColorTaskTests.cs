@@ -18,11 +18,15 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tests
 
         private static readonly DateTime T0 = new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Utc);
 
-        private readonly ServiceProvider services = TestProgram.Services(Path.Combine(TestProgram.NewFolder(), "test.db"));
+        private ServiceProvider services;
         private readonly Broker broker = new Broker();
 
-        public ChangeColorTaskTests()
+        /// <summary>
+        /// Starts the task over a new database, fed by <see cref="broker"/>.
+        /// </summary>
+        private void Start()
         {
+            this.services = TestProgram.Services(Path.Combine(TestProgram.NewFolder(), "test.db"));
             new ChangeColorTask(this.broker, this.Feedbacks, this.Colors, new ChangeColorConfig { Enabled = true, ForcedSaveState = 60 })
                 .StartAsync(default).Wait();
         }
@@ -52,6 +56,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tests
         [Fact]
         public void ColourChangesAndForcedSavesWriteFeedback()
         {
+            this.Start();
             this.broker.Receive("SG-1", (T0, Red), (T0.AddSeconds(60), Green), (T0.AddSeconds(90), Green), (T0.AddSeconds(150), Green), (T0.AddSeconds(160), Red));
 
             // The steady green writes nothing at 30 s and a forced save at 90 s.
@@ -65,6 +70,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tests
         [Fact]
         public void SamplesThatChangeNothingAreLeftOut()
         {
+            this.Start();
             this.broker.Receive("SG-1", (T0, Dark));
             Assert.Null(this.Colors.Get("SG-1"));
 
