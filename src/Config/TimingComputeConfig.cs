@@ -26,8 +26,8 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config
             
             var period = TimingComputePeriod;
             var now = Clock.Now;
-            // Only whole seconds are removed, so any sub-second part of now stays in the result.
-            var endTime = now.AddMinutes(period - (now.Minute % period)).AddSeconds(-now.Second);
+            // Seconds and any sub-second part of now are removed, so the window ends on a whole minute.
+            var endTime = now.AddMinutes(period - (now.Minute % period)).AddSeconds(-now.Second).AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
             var startTime = endTime.AddMinutes(-period);
             // Moves FeedbackExpiration minutes further back from the window start.
             var expirationTime = startTime.SubtractMinutes(FeedbackExpiration);
