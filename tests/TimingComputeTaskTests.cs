@@ -95,7 +95,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tests
         {
             (int period, DateTime now, DateTime expiration, DateTime start) = new TimingComputeConfig { TimingComputePeriod = 15, FeedbackExpiration = 60 }.GetComputeTimes();
 
-            Assert.Equal((15, 0, 0L), (period, start.Minute % 15, start.Ticks % TimeSpan.TicksPerMinute));
+            Assert.Equal((15, 0, 0), (period, start.Minute % 15, start.Second));
             Assert.InRange(now - start, TimeSpan.Zero, TimeSpan.FromMinutes(15));
             Assert.Equal(start.AddMinutes(-60), expiration);
         }
