@@ -27,7 +27,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config
             var period = TimingComputePeriod;
             var now = Clock.Now;
             // Seconds and any sub-second part of now are removed, so the window ends on a whole minute.
-            var endTime = now.AddMinutes(period - (now.Minute % period)).AddSeconds(-now.Second).AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+            var endTime = now.AddMinutes(period - (now.Minute % period)).AddTicks(-(now.Ticks % TimeSpan.TicksPerMinute));
             var startTime = endTime.AddMinutes(-period);
             // Moves FeedbackExpiration minutes further back from the window start.
             var expirationTime = startTime.SubtractMinutes(FeedbackExpiration);
