@@ -19,6 +19,6 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config
 
         TimerOptions Timer { get; }
 
-        (int period, DateTime now, DateTime startTime, DateTime endTime) GetComputeTimes();
+        (int period, DateTime now, DateTime expirationTime, DateTime startTime) GetComputeTimes();
     }
 }

@@ -21,7 +21,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Config
         /// Aligns the window to the next boundary of TimingComputePeriod minutes. With period 15 at
         /// 10:07:42, endTime is 10:15 and startTime is 10:00.
         /// </summary>
-        public (int period, DateTime now, DateTime startTime, DateTime endTime) GetComputeTimes()
+        public (int period, DateTime now, DateTime expirationTime, DateTime startTime) GetComputeTimes()
         {
             
             var period = TimingComputePeriod;
