@@ -116,7 +116,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.DataModel
                     SampleTime = timing.SampleTime,
                     Type = new SampleTypeInfo(SampleType.GreenSplitTime, SampleUnitType.Second),
                     Value =timing.GreenDuration,
-                    Accuracy = Convert.ToInt32(timing.Accuracy),
+                    Accuracy = timing.Accuracy,
                 },
                  new Sample
                  {
@@ -124,7 +124,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.DataModel
                      SampleTime = timing.SampleTime,
                      Type = new SampleTypeInfo(SampleType.NoGreenSplitTime, SampleUnitType.Second),
                      Value =timing.NoGreenDuration,
-                     Accuracy = Convert.ToInt32(timing.Accuracy),
+                     Accuracy = timing.Accuracy,
                  },
                   new Sample
                   {
@@ -132,7 +132,7 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.DataModel
                       SampleTime = timing.SampleTime,
                       Type = new SampleTypeInfo(SampleType.GreenSplitPercentage, SampleUnitType.PercentageUnit),
                       Value =timing.GreenPercentage,
-                      Accuracy = Convert.ToInt32(timing.Accuracy),
+                      Accuracy = timing.Accuracy,
                   },
             };
         }
