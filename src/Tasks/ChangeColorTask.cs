@@ -127,9 +127,9 @@ namespace Braroro.Italia.TC.Omnia.GreenSplitManager.Tasks
 
             // Samples failing the time check against the previous one are discarded and the stored
             // color is kept.
-            if (!(newSample, previous).IsValidTime(out Exception timeoutException))
+            if (!(newSample, previous).IsValidTime(out Exception invalidTimeException))
             {
-                Logger.Debug(log + timeoutException.Message + " | Discard current sample.");
+                Logger.Debug(log + invalidTimeException.Message + " | Discard current sample.");
                 return;
             }
 
